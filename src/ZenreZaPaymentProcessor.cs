@@ -12,14 +12,11 @@ using Resto.Front.Api.V5.Exceptions;
 using System.Threading;
 using Newtonsoft.Json;
 using LibSmartCard;
-using Resto.Front.Api.V5.Editors.Helpers;
 using System.Globalization;
 using System.Text.RegularExpressions;
 using Resto.Front.Api.RenvoLor.Storage;
-using Resto.Front.Api.V5.Extensions;
 using System.Data;
 using System.Xml.Linq;
-using Resto.Front.Api.V5.Data.Stores;
 
 namespace Resto.Front.Api.RenvoLor
 {
