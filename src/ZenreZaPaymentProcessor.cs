@@ -161,7 +161,7 @@ namespace Resto.Front.Api.RenvoLor
                     PluginContext.Log.InfoFormat("Card: {0}", c);
                     PluginContext.Log.InfoFormat("CardAutorization");
                     var response = ZenreZaApi.CardAuthorization(c, Properties.Settings.Default.Id, token);
-                    PluginContext.Log.InfoFormat("Answer: {0}, description: {1}", loginResponse.success.ToString(), loginResponse.description);
+                    PluginContext.Log.InfoFormat("Answer: {0}, description: {1}", response.success.ToString(), response.description);
                     if (response.success.ToLower() == "true")
                     {
                         var orderTiket = new TiketOrder{
@@ -186,7 +186,7 @@ namespace Resto.Front.Api.RenvoLor
                             PluginContext.Log.Error("Нет правил для скидок");
                             throw new PaymentActionFailedException("Нет правил для скидок");
                         }
-                        PluginContext.Log.InfoFormat("Answer: {0}, description: {1}", loginResponse.success.ToString(), loginResponse.description);
+                        PluginContext.Log.InfoFormat("Answer: {0}, description: {1}", ruleResponse.success.ToString(), ruleResponse.description);
                         decimal sum = 0;
                         decimal minBonusSum = 0;
                         decimal maxBonusSum = 0;
@@ -224,7 +224,7 @@ namespace Resto.Front.Api.RenvoLor
                             }
                         }
                         var bonus = minBonusSum;
-                        maxBonusSum = maxBonusSum > decimal.Parse(orderTiket.bonus??"0") ? decimal.Parse(orderTiket.bonus??"0") : maxBonusSum;
+                        maxBonusSum = maxBonusSum > decimal.Parse(orderTiket.points??"0") ? decimal.Parse(orderTiket.points??"0") : maxBonusSum;
                         var deposit = order.FullSum - sum - minBonusSum;
                         PluginContext.Log.InfoFormat("Deposit = {0}. Disc = {1}. Min Bonus = {2}. Max Bonus = {3}", deposit, sum, bonus, maxBonusSum);
 
@@ -240,9 +240,9 @@ namespace Resto.Front.Api.RenvoLor
                         {
                             bonus = maxBonusSum;
                             deposit = order.FullSum - sum - bonus;
-                            if (deposit < decimal.Parse(orderTiket.cash))
+                            if (deposit > decimal.Parse(orderTiket.cash))
                             {
-                                throw new PaymentActionFailedException(string.Format("Депозит: {0}р. Бонусы: {1}; К оплате: {2}р. Мак. бонусами = {3}. Оплата не возможна. не достаточно средств.", orderTiket.cash,orderTiket.bonus,order.FullSum,maxBonusSum));
+                                throw new PaymentActionFailedException(string.Format("Депозит: {0}р. Бонусы: {1}; К оплате: {2}р. Мак. бонусами = {3}. Оплата не возможна. не достаточно средств.", orderTiket.cash,orderTiket.points,order.FullSum,maxBonusSum));
                             }
                         }
                         PluginContext.Log.InfoFormat("Deposit: {0}", deposit);
@@ -298,6 +298,7 @@ namespace Resto.Front.Api.RenvoLor
                     orderTiket.card = card1;
                     orderTiket.cash = cardData.Balance.ToString();
                     orderTiket.disc = cardData.CurrentDiscount.ToString();
+                    orderTiket.points = cardData.PointsBalance.ToString();
                     orderTiket.CardData = cardData;
                     if (order.FullSum - discount > cardData.Balance)
                         throw new PaymentActionFailedException("Недостаточно денег для оплаты заказа");
@@ -413,6 +414,8 @@ namespace Resto.Front.Api.RenvoLor
                     newData.CardValidUntil = DateTime.Now.AddYears(1);
                     newData.IsCardBlocked = false;
                 }
+                else
+                    newData.FromByteArray(orig.ToByteArray());
                 newData.Balance = decimal.Parse(result.cash.Replace(".", CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator));
                 newData.PointsBalance = decimal.Parse(result.points.Replace(".", CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator));
                 newData.CurrentDiscount = (byte)int.Parse(result.discount);
@@ -422,7 +425,7 @@ namespace Resto.Front.Api.RenvoLor
                     {
                         newData.BalanceChangeTimestamp = DateTime.Now;
                     }
-                    if (newData.PointsBalanceChangeTimestamp != orig.PointsBalanceChangeTimestamp)
+                    if (newData.PointsBalance != orig.PointsBalance)
                     {
                         newData.PointsBalanceChangeTimestamp = DateTime.Now;
                     }
@@ -571,7 +574,7 @@ namespace Resto.Front.Api.RenvoLor
                     PluginContext.Log.InfoFormat("Payment succesful");
                     string ClientCard = string.Empty;
                     var resp = ZenreZaApi.CardAuthorization(card, Properties.Settings.Default.Id, token);
-                    PluginContext.Log.InfoFormat("Answer: {0}, description: {1}", response.success.ToString(), response.description);
+                    PluginContext.Log.InfoFormat("Answer: {0}, description: {1}", resp.success.ToString(), resp.description);
                     ClientCard = JsonConvert.SerializeObject(resp);
                     if (StorageManager.Instance.TryGetBonusItemById(orderId.Value) != null)
                     {
@@ -591,7 +594,7 @@ namespace Resto.Front.Api.RenvoLor
                 }
                 else
                 {
-                    if (response.description.Contains("item") && response.description.Contains("not found"))
+                    if (response.description.Contains("Item") && response.description.Contains("not found"))
                     {
                         Regex r = new Regex("Item (.*?) with GUID (.*?) not found");
                         var m = r.Match(response.description);
@@ -618,6 +621,7 @@ namespace Resto.Front.Api.RenvoLor
                     cardResult.cash=(data.CardData.Balance - decimal.Parse(data.Deposit)).ToString();
                     cardResult.points = data.CardData.PointsBalance.ToString();
                     cardResult.discount = data.CardData.CurrentDiscount.ToString();
+                    WriteDataToCard(cardResult, data.CardData);
                     source.Cancel();
                 }
                 catch (Exception ex)
@@ -642,9 +646,9 @@ namespace Resto.Front.Api.RenvoLor
         {
             try
             {
-                if (StorageManager.Instance.TryGetBonusItemById(orderId.Value) != null && StorageManager.Instance.TryGetBonusItemById(orderId.Value).IsProcessed)
+                if (StorageManager.Instance.TryGetBonusItemById(orderId.Value) == null || !StorageManager.Instance.TryGetBonusItemById(orderId.Value).IsProcessed)
                 {
-                    PluginContext.Log.Info("Allready processed");
+                    PluginContext.Log.Info("No sent sale to return");
                     return;
                 }
                 PluginContext.Log.InfoFormat("Return payment");
@@ -672,6 +676,7 @@ namespace Resto.Front.Api.RenvoLor
                 if (response.success == "true")
                 {
                     PluginContext.Log.InfoFormat("Return payment succesful");
+                    StorageManager.Instance.RemoveBonusItem(orderId.Value);
                 }
                 else
                 {
