@@ -245,9 +245,7 @@ namespace Resto.Front.Api.RenvoLor
             try
             {
                 pb.ChangeMessage("Проверка баланса карты");
-                // This clears the processor's static card, not the plugin's own card field that is
-                // checked below.
-                ZenreZaPaymentProcessor.card = "";
+                card = "";
                 var reader = new SCReader();
                 if (Resto.Front.Api.RenvoLor.Properties.Settings.Default.UseNativeCardReader == false)
                 {
@@ -274,8 +272,6 @@ namespace Resto.Front.Api.RenvoLor
                     card = (res as ICardInputResult)?.FullCardTrack ?? "";
                 }
 
-                // card is an instance field that is never reset here, so a value from an earlier
-                // read is reused.
                 if(card == "")
                 {
                     throw new PaymentActionFailedException("Карта не прочитана");
@@ -297,8 +293,7 @@ namespace Resto.Front.Api.RenvoLor
                     PluginContext.Log.InfoFormat("Card: {0}", card);
                     PluginContext.Log.InfoFormat("CardAutorization");
                     var card_aut = ZenreZaApi.CardAuthorization(card, Resto.Front.Api.RenvoLor.Properties.Settings.Default.Id, token);
-                    // This logs the login result again, not the card authorization result.
-                    PluginContext.Log.InfoFormat("Answer: {0}, description: {1}", logi.success.ToString(), logi.description);
+                    PluginContext.Log.InfoFormat("Answer: {0}, description: {1}", card_aut.success.ToString(), card_aut.description);
                     if (card_aut.success.ToLower() == "true")
                     {
 

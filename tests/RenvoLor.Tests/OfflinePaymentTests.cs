@@ -4,6 +4,7 @@ using LibSmartCard;
 using Resto.Front.Api.RenvoLor;
 using Resto.Front.Api.RenvoLor.Properties;
 using Resto.Front.Api.RenvoLor.Storage;
+using Resto.Front.Api.V5.Data.Orders;
 using Resto.Front.Api.V5.Exceptions;
 using Resto.Front.Api.V5.Host;
 using Xunit;
@@ -58,6 +59,11 @@ namespace RenvoLor.Tests
             deposit.CollectData(order.Id, Guid.Empty, null, new ReceiptPrinter(), new ViewManager(), context, new ProgressBar());
         }
 
+        private void Pay()
+        {
+            deposit.Pay(180, order.Id, Guid.Empty, Guid.NewGuid(), null, null, new ReceiptPrinter(), new ViewManager(), context, new ProgressBar());
+        }
+
         [Fact]
         public void AnOfflineSaleIsStoredForResendingAndTheCardRecordLowered()
         {
@@ -71,7 +77,7 @@ namespace RenvoLor.Tests
             Assert.Equal(20m, decimal.Parse(ticket.Discount));
             Assert.Equal(180m, decimal.Parse(ticket.Deposit));
 
-            deposit.Pay(180, order.Id, Guid.Empty, Guid.NewGuid(), null, null, new ReceiptPrinter(), new ViewManager(), context, new ProgressBar());
+            Pay();
 
             var stored = StorageManager.Instance.GetAllBonusItems().Single(i => i.OrderId == order.Id);
             Assert.Contains("\"method\":\"SellSimply\"", stored.Card);
@@ -81,6 +87,27 @@ namespace RenvoLor.Tests
             Assert.Equal(validUntil, written.CardValidUntil);
             Assert.Equal(2, written.SchemeVersion);
             Assert.Equal(Changed, written.PointsBalanceChangeTimestamp);
+        }
+
+        [Fact]
+        public void AStoredSaleIsResentOnceTheServerRuns()
+        {
+            Place(Record(DateTime.Today.AddYears(1)));
+            Collect();
+            Pay();
+
+            using (var server = new Loyalty())
+            {
+                server.State.menu[((IOrderProductItem)order.Items[0]).Product.Id.ToString()] = "Чай";
+                server.Card("04A1B2C3").cash = 500;
+
+                Front.Plugin.ProcessOffline();
+                Front.Plugin.ProcessOffline();
+
+                Assert.Equal(180m, server.State.sales[order.Id.ToString()].taken);
+                Assert.Equal(320m, server.Card("04A1B2C3").cash);
+                Assert.True(StorageManager.Instance.TryGetBonusItemById(order.Id).IsProcessed);
+            }
         }
 
         [Fact]

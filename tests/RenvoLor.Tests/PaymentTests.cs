@@ -104,6 +104,19 @@ namespace RenvoLor.Tests
         }
 
         [Fact]
+        public void TheCashChequeOfAnOrderPaidOnlineShowsTheCardsBalance()
+        {
+            server.Card("T1").cash = 297.5m;
+            Collect();
+            Pay(285);
+
+            var cheque = Front.Plugin.PrintCheck(order.Id);
+
+            Assert.Equal("12,50", (string)cheque.AfterCheque.Element("pair").Attribute("right"));
+            Assert.Null(Front.Plugin.PrintCheck(Guid.NewGuid()));
+        }
+
+        [Fact]
         public void TheCashierMayPayTheMostInPoints()
         {
             Rule(cash: true, points: true);
