@@ -13,6 +13,7 @@ namespace RenvoLor.Tests
     /// <summary>The plug-in's two buttons, called as the front calls a button's handler.</summary>
     public class ButtonTests : IDisposable
     {
+        private static readonly int CardTimeout = Settings.Default.CardTimeout;
         private readonly Loyalty server = new Loyalty();
         private readonly ViewManager view = new ViewManager();
         private readonly ReceiptPrinter printer = new ReceiptPrinter();
@@ -20,6 +21,7 @@ namespace RenvoLor.Tests
         public void Dispose()
         {
             Settings.Default["UseNativeCardReader"] = true;
+            Settings.Default["CardTimeout"] = CardTimeout;
             SCReader.Card = null;
             server.Dispose();
         }
@@ -64,7 +66,6 @@ namespace RenvoLor.Tests
         public void TheReadersCardUidIsTheCardNumberAndNoCardOnTheReaderIsNoCard()
         {
             Settings.Default["UseNativeCardReader"] = false;
-            Settings.Default["CardTimeout"] = 300;
             SCReader.Card = new SCard(new byte[] { 0x04, 0xA1, 0xB2, 0xC3 });
 
             ShowBalance();
@@ -72,6 +73,7 @@ namespace RenvoLor.Tests
             Assert.Equal(new[] { "Анна Смирнова", "80.50" }, Printed(0));
 
             SCReader.Card = null;
+            Settings.Default["CardTimeout"] = 300;
             var refusal = Assert.Throws<PaymentActionFailedException>(() => ShowBalance());
 
             Assert.Equal("Карта не прочитана", refusal.Message);
