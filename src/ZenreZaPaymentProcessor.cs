@@ -247,7 +247,7 @@ namespace Resto.Front.Api.RenvoLor
                         }
                         PluginContext.Log.InfoFormat("Deposit: {0}", deposit);
                         PluginContext.Operations.AddNotificationMessage($"Остаток по карте: {orderTiket.cash}р. ", PaymentSystemName, TimeSpan.FromSeconds(Properties.Settings.Default.NotifyTime));
-                        orderTiket.Deposit = deposit.ToString("#.##");
+                        orderTiket.Deposit = deposit.ToString("0.##");
                         orderTiket.Discount = sum.ToString();
                         orderTiket.bonus = bonus.ToString();
                         orderTiket.OrderNum = order.Number.ToString();
@@ -291,7 +291,7 @@ namespace Resto.Front.Api.RenvoLor
                     PluginContext.Log.InfoFormat("Deposit: {0}", deposit);
                     PluginContext.Operations.AddNotificationMessage($"Offline режим. Баланс: {cardData.Balance}, Скидка: {discount}, К оплате: {deposit}", PaymentSystemName, TimeSpan.FromSeconds(Properties.Settings.Default.NotifyTime));
                     TiketOrder orderTiket = new TiketOrder();
-                    orderTiket.Deposit = deposit.ToString("#.##");
+                    orderTiket.Deposit = deposit.ToString("0.##");
                     orderTiket.Discount = discount.ToString();
                     orderTiket.OrderNum = order.Number.ToString();
                     orderTiket.token = "";
@@ -359,6 +359,7 @@ namespace Resto.Front.Api.RenvoLor
                 catch (Exception e)
                 {
                     PluginContext.Log.Error(e.ToString());
+                    throw;
                 }
                 PluginContext.Log.InfoFormat("Read is success");
                 return data;
@@ -366,7 +367,7 @@ namespace Resto.Front.Api.RenvoLor
             catch (SCException e)
             {
                 PluginContext.Log.Info(e.ToString());
-                return null;
+                throw;
             }
         }
 
@@ -525,6 +526,7 @@ namespace Resto.Front.Api.RenvoLor
             catch (Exception ex)
             {
                 PluginContext.Log.Error(ex.ToString());
+                throw;
             }
             finally
             {
@@ -564,7 +566,7 @@ namespace Resto.Front.Api.RenvoLor
                 }
                 var paymentSum = new Dictionary<string, decimal>();
                 paymentSum.Add("cash", decimal.Parse(data.Deposit) + decimal.Parse(data.Discount));
-                paymentSum.Add("points", decimal.Parse(data.points));
+                paymentSum.Add("points", decimal.Parse(data.bonus ?? "0"));
                 paymentSum.Add("discount", decimal.Parse(data.Discount));
                 PluginContext.Log.InfoFormat("SellSimply");
                 var response = ZenreZaApi.SellSimply(data.card, Properties.Settings.Default.Id, dishes, paymentSum, orderId.Value.ToString(), data.token,out string guid);
@@ -617,11 +619,15 @@ namespace Resto.Front.Api.RenvoLor
                 }
                 try
                 {
-                    CardResult cardResult = new CardResult();
-                    cardResult.cash=(data.CardData.Balance - decimal.Parse(data.Deposit)).ToString();
-                    cardResult.points = data.CardData.PointsBalance.ToString();
-                    cardResult.discount = data.CardData.CurrentDiscount.ToString();
-                    WriteDataToCard(cardResult, data.CardData);
+                    // Only an offline sale has the card's record to lower.
+                    if (data.CardData != null)
+                    {
+                        CardResult cardResult = new CardResult();
+                        cardResult.cash=(data.CardData.Balance - decimal.Parse(data.Deposit)).ToString();
+                        cardResult.points = data.CardData.PointsBalance.ToString();
+                        cardResult.discount = data.CardData.CurrentDiscount.ToString();
+                        WriteDataToCard(cardResult, data.CardData);
+                    }
                     source.Cancel();
                 }
                 catch (Exception ex)

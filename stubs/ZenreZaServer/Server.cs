@@ -51,6 +51,7 @@ namespace ZenreZaServer
     {
         public string cardNumber { get; set; }
         public decimal taken { get; set; }
+        public decimal points { get; set; }
     }
 
     public class State
@@ -168,7 +169,9 @@ namespace ZenreZaServer
                     var orderNo = (string)p["orderNo"];
                     if (!State.sales.TryGetValue(orderNo, out var sale))
                         return Refuse(id, string.Format("Order {0} not found", orderNo));
-                    State.cards.First(c => c.number == sale.cardNumber).cash += sale.taken;
+                    var sold = State.cards.First(c => c.number == sale.cardNumber);
+                    sold.cash += sale.taken;
+                    sold.points += sale.points;
                     State.sales.Remove(orderNo);
                     return Accept(id, string.Format("Order {0} returned", orderNo));
                 default:
@@ -193,7 +196,9 @@ namespace ZenreZaServer
             return answer;
         }
 
-        /// <summary>Takes the deposit part of a sale, its cash less its discount, off the card.</summary>
+        /// <summary>
+        /// Takes the deposit part of a sale, its cash less its discount, and the points paid off the card.
+        /// </summary>
         private JObject SellSimply(string id, JObject p)
         {
             var missing = p["items"].FirstOrDefault(i => !State.menu.ContainsKey((string)i["guid"]));
@@ -206,10 +211,12 @@ namespace ZenreZaServer
             if (State.sales.ContainsKey(orderNo))
                 return Refuse(id, string.Format("Order {0} already sold", orderNo));
             var taken = (decimal)p["total"]["cash"] - (decimal)p["total"]["discount"];
-            if (card.cash < taken)
-                return Refuse(id, "Not enough money on the card");
+            var points = (decimal)p["total"]["points"];
+            if (card.cash < taken || card.points < points)
+                return Refuse(id, "Not enough money or points on the card");
             card.cash -= taken;
-            State.sales[orderNo] = new Sale { cardNumber = card.number, taken = taken };
+            card.points -= points;
+            State.sales[orderNo] = new Sale { cardNumber = card.number, taken = taken, points = points };
             return Accept(id, string.Format("Order {0} sold", orderNo));
         }
 

@@ -19,6 +19,7 @@ namespace RenvoLor.Tests
         private readonly ProgressBar progress = new ProgressBar();
         private readonly ZenreZaPaymentProcessorDeposit deposit = new ZenreZaPaymentProcessorDeposit();
         private readonly ProductCategory drinks = new ProductCategory("Напитки");
+        private readonly ProductCategory soups = new ProductCategory("Супы");
         private readonly Product tea;
         private readonly Product soup;
         private readonly Order order;
@@ -26,7 +27,7 @@ namespace RenvoLor.Tests
         public PaymentTests()
         {
             tea = new Product("Чай", drinks);
-            soup = new Product("Суп", new ProductCategory("Супы"));
+            soup = new Product("Суп", soups);
             order = Front.NewOrder(new ProductItem(tea, 2, 50), new ProductItem(soup, 1, 200));
             server.State.menu[tea.Id.ToString()] = tea.Name;
             server.State.menu[soup.Id.ToString()] = soup.Name;
@@ -38,12 +39,13 @@ namespace RenvoLor.Tests
             server.Dispose();
         }
 
-        private void Rule(bool cash, bool points)
+        private void Rule(bool cash, bool points, ProductCategory category = null, decimal discount = 10)
         {
+            category = category ?? drinks;
             server.State.rules.Add(new ZenreZaServer.Rule
             {
-                category = new ZenreZaServer.Category { category = drinks.Name, guid = drinks.Id.ToString() },
-                discount = 10,
+                category = new ZenreZaServer.Category { category = category.Name, guid = category.Id.ToString() },
+                discount = discount,
                 cash = cash,
                 points = points
             });
@@ -58,6 +60,12 @@ namespace RenvoLor.Tests
         private void Pay(decimal sum)
         {
             deposit.Pay(sum, order.Id, Front.Type(ProcessorNames.DepositProcessor).Id, Guid.NewGuid(), null, null, printer, view, context, progress);
+        }
+
+        private void AddPayment()
+        {
+            order.PaymentList.Add(new PaymentItem(Front.Type(ProcessorNames.DepositProcessor), 0));
+            deposit.OnPaymentAdded(order, order.PaymentList[0], null, Front.Host, printer, view, context, progress);
         }
 
         private void Return()
@@ -78,8 +86,7 @@ namespace RenvoLor.Tests
             Assert.Equal(180m, decimal.Parse(ticket.Deposit));
             Assert.Contains("Остаток по карте: 500р. ", Front.Host.Messages);
 
-            order.PaymentList.Add(new PaymentItem(Front.Type(ProcessorNames.DepositProcessor), 0));
-            deposit.OnPaymentAdded(order, order.PaymentList[0], null, Front.Host, printer, view, context, progress);
+            AddPayment();
 
             Assert.Equal(3, order.PaymentList.Count);
             Assert.Equal(20m, Front.Payment(order, ProcessorNames.DiscountProcessor).Sum);
@@ -90,6 +97,7 @@ namespace RenvoLor.Tests
             Pay(100);
 
             Assert.Equal(320m, server.Card("T1").cash);
+            Assert.Equal(50m, server.Card("T1").points);
             Assert.Single(server.State.sales);
             var stored = StorageManager.Instance.TryGetBonusItemById(order.Id);
             Assert.True(stored.IsProcessed);
@@ -99,8 +107,39 @@ namespace RenvoLor.Tests
             Return();
 
             Assert.Equal(500m, server.Card("T1").cash);
+            Assert.Equal(150m, server.Card("T1").points);
             Assert.Empty(server.State.sales);
             Assert.Null(StorageManager.Instance.TryGetBonusItemById(order.Id));
+        }
+
+        [Fact]
+        public void AnOrderPaidWhollyInPointsLeavesANilDeposit()
+        {
+            server.Card("T1").discount = 0;
+            server.Card("T1").points = 300;
+            Rule(cash: false, points: true, drinks, 0);
+            Rule(cash: false, points: true, soups, 0);
+
+            Assert.Equal(0m, decimal.Parse(Collect().Deposit));
+            AddPayment();
+
+            Assert.Equal(300m, Front.Payment(order, ProcessorNames.BonusProcessor).Sum);
+            Assert.Equal(0m, Front.Payment(order, ProcessorNames.DepositProcessor).MaxSum);
+
+            Pay(0);
+
+            Assert.Equal(0m, server.Card("T1").points);
+            Assert.Equal(500m, server.Card("T1").cash);
+        }
+
+        [Fact]
+        public void AddingThePaymentIsRefusedWhenItsTypesCannotBeSet()
+        {
+            context.SetRollbackData(new TiketOrder { Discount = "0", bonus = "0", Deposit = "" });
+
+            var refusal = Assert.Throws<PaymentActionFailedException>(() => AddPayment());
+
+            Assert.Equal("Ошибка при добавлении типов оплаты", refusal.Message);
         }
 
         [Fact]
