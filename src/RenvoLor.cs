@@ -82,12 +82,19 @@ namespace Resto.Front.Api.RenvoLor
                 }));
 
             // Fires at once and then every minute. Each tick calls ProcessOffline on a pool
-            // thread, so a slow run can overlap the next one.
+            // thread, so a slow run can overlap the next one. A failed tick is logged, and the next
+            // one tries again.
             subscriptions.Push(Observable.Timer(TimeSpan.Zero, TimeSpan.FromMinutes(1))
                 .Subscribe(t =>
                 {
-                    ProcessOffline();
-                    
+                    try
+                    {
+                        ProcessOffline();
+                    }
+                    catch (Exception ex)
+                    {
+                        PluginContext.Log.Error(ex.ToString());
+                    }
                 }));
 
             // The deposit processor is disposed with the plugin, on top of its registration
@@ -109,7 +116,8 @@ namespace Resto.Front.Api.RenvoLor
 
         public void Dispose()
         {
-            ShutdownUiDispatcher();
+            if (uiDispatcherStarted)
+                ShutdownUiDispatcher();
             while (subscriptions.Count > 0)
                 subscriptions.Pop().Dispose();
         }
@@ -252,17 +260,22 @@ namespace Resto.Front.Api.RenvoLor
                     reader.EstablishContext();
 
                     pb.ChangeMessage("Приложите карту");
+                    // Drops a read that came in after an earlier wait had ended.
+                    sem.WaitOne(0);
+                    // The handlers are attached before detection starts, so a card already lying on
+                    // the reader reaches them.
+                    reader.CardInserted += CardInsertedHandler;
+                    reader.CardRemoved += CardRemovedHandler;
                     reader.RunCardDetection();
                     PluginContext.Log.InfoFormat("RunCardDetection");
 
-                    // The handlers are attached after detection has already started, so a card
-                    // read in that short gap would not reach them.
-                    reader.CardInserted += CardInsertedHandler;
-                    reader.CardRemoved += CardRemovedHandler;
                     PluginContext.Log.InfoFormat("Waiting for card");
                     // The wait ends on the timeout or on a successful read. On timeout the card
-                    // stays as it was, and if empty, the check below fails.
+                    // stays empty, and the check below fails. Either way detection stops here.
                     sem.WaitOne(Resto.Front.Api.RenvoLor.Properties.Settings.Default.CardTimeout);
+                    reader.CardInserted -= CardInsertedHandler;
+                    reader.CardRemoved -= CardRemovedHandler;
+                    reader.StopCardDetection();
                     pb.ChangeMessage("Пожалуйста, не вынимайте карточку");
                 }
                 else
@@ -298,12 +311,6 @@ namespace Resto.Front.Api.RenvoLor
                     {
 
                         PluginContext.Log.Info("Печатаем инфу о балансе");
-
-                        // Detection is stopped only on success; on other paths the reader's
-                        // handlers stay attached.
-                        reader.CardInserted -= CardInsertedHandler;
-                        reader.CardRemoved -= CardRemovedHandler;
-                        reader.StopCardDetection();
 
                         PluginContext.Operations.AddNotificationMessage(string.Format("Остаток по карте: {0}р.", card_aut.result.cash), "ZenreZa", new TimeSpan(0, 0, Settings.Default.NotifyTime));
 
@@ -375,12 +382,12 @@ namespace Resto.Front.Api.RenvoLor
                     Resto.Front.Api.RenvoLor.Properties.Settings.Default.Login,
                     Resto.Front.Api.RenvoLor.Properties.Settings.Default.Password,
                     Resto.Front.Api.RenvoLor.Properties.Settings.Default.Id);
-                if (token?.success.ToLower() == "true")
+                if (token?.success?.ToLower() == "true")
                 {
                     PluginContext.Log.Info("Offline process");
                     // Backslashes are removed from the stored card before it is sent.
                     var res = ZenreZaApi.SellSimply(item.Card.Replace("\\", ""), token.token);
-                    if (res?.success.ToLower() == "true")
+                    if (res?.success?.ToLower() == "true")
                     {
                         Storage.StorageManager.Instance.SetProcessed(item.OrderId, 1);
                     }
@@ -411,8 +418,8 @@ namespace Resto.Front.Api.RenvoLor
                     Resto.Front.Api.RenvoLor.Properties.Settings.Default.Password,
                     Resto.Front.Api.RenvoLor.Properties.Settings.Default.Id);
                 var res = ZenreZaApi.UploadDishTree(Resto.Front.Api.RenvoLor.Properties.Settings.Default.Id, login.token, d);
-                // If login failed, login or res may be null and this throws; the catch only logs
-                // it.
+                // If login failed, login or res may be null and this throws; the catch logs it and
+                // tells the cashier.
                 if (res.success.ToLower() != "true")
                 {
                     PluginContext.Operations.AddNotificationMessage(string.Format("Ошибка при загрузке меню: {0}", res.description), "Ошибка", new TimeSpan(0, 0, Settings.Default.NotifyTime));
@@ -434,10 +441,16 @@ namespace Resto.Front.Api.RenvoLor
             catch (Exception ex)
             {
                 PluginContext.Log.Error(ex.Message);
+                PluginContext.Operations.AddNotificationMessage(string.Format("Ошибка при загрузке меню: {0}", ex.Message), "Ошибка", new TimeSpan(0, 0, Settings.Default.NotifyTime));
             }
         }
 
 
+
+        /// <summary>
+        /// Set once the plug-in has started its own UI dispatcher, the only one it shuts down.
+        /// </summary>
+        private static bool uiDispatcherStarted;
 
         private static void InitializeUiDispatcher()
         {
@@ -470,6 +483,7 @@ namespace Resto.Front.Api.RenvoLor
                 // WPF needs an STA thread.
                 uiThread.SetApartmentState(ApartmentState.STA);
                 uiThread.Start();
+                uiDispatcherStarted = true;
 
                 uiThreadStartedSignal.WaitOne();
             }
@@ -479,8 +493,7 @@ namespace Resto.Front.Api.RenvoLor
         {
             // ReSharper disable once PossibleNullReferenceException
             Application.Current.Dispatcher.InvokeShutdown();
-            // Waits for the dispatcher thread to end. This shuts down whichever Application is
-            // current, including one the plugin did not create.
+            // Waits for the dispatcher thread to end.
             Application.Current.Dispatcher.Thread.Join();
         }
     }

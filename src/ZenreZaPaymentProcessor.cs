@@ -132,13 +132,18 @@ namespace Resto.Front.Api.RenvoLor
                     SCReader reader = new SCReader();
                     reader.EstablishContext();
                     progressBar.ChangeMessage("Приложите карту");
-                    reader.RunCardDetection();
-                    PluginContext.Log.InfoFormat("RunCardDetection");
+                    // Drops a read that came in after an earlier wait had ended.
+                    sem.WaitOne(0);
                     reader.CardInserted += CardInsertedHandler;
                     reader.CardRemoved += CardRemovedHandler;
+                    reader.RunCardDetection();
+                    PluginContext.Log.InfoFormat("RunCardDetection");
                     PluginContext.Log.InfoFormat("Waiting for card");
                     progressBar.ChangeMessage("Пожалуйста, не вынимайте карточку");
                     sem.WaitOne(Properties.Settings.Default.CardTimeout);
+                    reader.CardInserted -= CardInsertedHandler;
+                    reader.CardRemoved -= CardRemovedHandler;
+                    reader.StopCardDetection();
                 }
                 else
                 {

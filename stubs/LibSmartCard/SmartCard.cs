@@ -158,7 +158,7 @@ namespace LibSmartCard
         }
 
         /// <summary>
-        /// Polls the reader and reports each change of the card on it, once a handler listens.
+        /// Polls the reader and reports each change of the card on it, a card already there first.
         /// </summary>
         private void Detect()
         {
@@ -173,10 +173,10 @@ namespace LibSmartCard
                         reported = null;
                         CardRemoved?.Invoke(this, new CardRemovedArgs(ReaderName));
                     }
-                    else if (CardInserted != null)
+                    else
                     {
                         reported = placed;
-                        CardInserted(this, new CardInsertedArgs(placed, ReaderName));
+                        CardInserted?.Invoke(this, new CardInsertedArgs(placed, ReaderName));
                     }
                 }
                 Thread.Sleep(PollInterval);

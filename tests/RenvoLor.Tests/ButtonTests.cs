@@ -2,6 +2,8 @@ using System;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.ExceptionServices;
+using System.Threading;
+using System.Threading.Tasks;
 using LibSmartCard;
 using Resto.Front.Api.RenvoLor.Properties;
 using Resto.Front.Api.V5.Exceptions;
@@ -81,6 +83,30 @@ namespace RenvoLor.Tests
         }
 
         [Fact]
+        public void ACheckThatTimedOutLeavesNoReaderDetectingAndALateReadDoesNotEndTheNextWait()
+        {
+            Settings.Default["UseNativeCardReader"] = false;
+            Settings.Default["CardTimeout"] = 300;
+            Assert.Throws<PaymentActionFailedException>(() => ShowBalance());
+
+            var card = new SCard(new byte[] { 0x04, 0xA1, 0xB2, 0xC3 });
+            SCReader.Card = card;
+            Thread.Sleep(300);
+
+            Assert.Equal("", Front.Plugin.card);
+
+            // The read of a wait that already ended.
+            Front.Plugin.CardInsertedHandler(null, new CardInsertedArgs(card, SCReader.ReaderName));
+            SCReader.Card = null;
+            Settings.Default["CardTimeout"] = CardTimeout;
+            Task.Delay(300).ContinueWith(_ => SCReader.Card = card);
+
+            ShowBalance();
+
+            Assert.Equal(new[] { "Анна Смирнова", "80.50" }, Printed(0));
+        }
+
+        [Fact]
         public void TheMenuUploadSendsActiveDishesByCategoryAndNoticesDishesWithoutOne()
         {
             var drinks = new ProductCategory("Напитки");
@@ -102,7 +128,7 @@ namespace RenvoLor.Tests
         }
 
         [Fact]
-        public void WithNoServerTheMenuIsNotUploaded()
+        public void WithNoServerTheCashierIsToldTheMenuWasNotUploaded()
         {
             Front.Host.Products.Clear();
             Front.Host.Products.Add(new Product("Чай", new ProductCategory("Напитки")));
@@ -111,7 +137,8 @@ namespace RenvoLor.Tests
 
             Press("RefreshDishTree", view);
 
-            Assert.Equal(messages, Front.Host.Messages.Count);
+            Assert.Equal(messages + 1, Front.Host.Messages.Count);
+            Assert.StartsWith("Ошибка при загрузке меню", Front.Host.Messages.Last());
         }
     }
 }

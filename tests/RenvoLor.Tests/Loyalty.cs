@@ -2,6 +2,8 @@ using System;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
+using System.Threading;
 using Resto.Front.Api.RenvoLor.Properties;
 using ZenreZaServer;
 
@@ -31,6 +33,34 @@ namespace RenvoLor.Tests
         public static void Unreachable()
         {
             Settings.Default["Path"] = string.Format("http://127.0.0.1:{0}/iiko", FreePort());
+        }
+
+        /// <summary>Points the plug-in at a server that answers every request with the given text.</summary>
+        public static HttpListener Answering(string text)
+        {
+            var port = FreePort();
+            var listener = new HttpListener();
+            listener.Prefixes.Add(string.Format("http://127.0.0.1:{0}/", port));
+            listener.Start();
+            new Thread(() =>
+            {
+                var bytes = Encoding.UTF8.GetBytes(text);
+                try
+                {
+                    while (true)
+                    {
+                        var response = listener.GetContext().Response;
+                        response.OutputStream.Write(bytes, 0, bytes.Length);
+                        response.Close();
+                    }
+                }
+                catch (Exception)
+                {
+                    // The listener was closed.
+                }
+            }) { IsBackground = true }.Start();
+            Settings.Default["Path"] = string.Format("http://127.0.0.1:{0}/iiko", port);
+            return listener;
         }
 
         public void Dispose()

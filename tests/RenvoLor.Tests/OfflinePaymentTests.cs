@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Threading;
 using LibSmartCard;
 using Resto.Front.Api.RenvoLor;
 using Resto.Front.Api.RenvoLor.Properties;
@@ -17,6 +18,7 @@ namespace RenvoLor.Tests
     /// </summary>
     public class OfflinePaymentTests : IDisposable
     {
+        private static readonly int CardTimeout = Settings.Default.CardTimeout;
         private static readonly DateTime Changed = new DateTime(2026, 1, 2, 3, 4, 5);
         private readonly SCard card = new SCard(new byte[] { 0x04, 0xA1, 0xB2, 0xC3 });
         private readonly PaymentDataContext context = new PaymentDataContext();
@@ -33,6 +35,7 @@ namespace RenvoLor.Tests
         public void Dispose()
         {
             Settings.Default["UseNativeCardReader"] = true;
+            Settings.Default["CardTimeout"] = CardTimeout;
             SCReader.Card = null;
         }
 
@@ -108,6 +111,32 @@ namespace RenvoLor.Tests
                 Assert.Equal(320m, server.Card("04A1B2C3").cash);
                 Assert.True(StorageManager.Instance.TryGetBonusItemById(order.Id).IsProcessed);
             }
+        }
+
+        [Fact]
+        public void ALoginAnswerWithoutSuccessLeavesTheStoredSaleForTheNextTick()
+        {
+            Place(Record(DateTime.Today.AddYears(1)));
+            Collect();
+            Pay();
+
+            using (Loyalty.Answering("{}"))
+                Front.Plugin.ProcessOffline();
+
+            Assert.False(StorageManager.Instance.TryGetBonusItemById(order.Id).IsProcessed);
+        }
+
+        [Fact]
+        public void AReadThatTimedOutLeavesNoReaderDetecting()
+        {
+            SCReader.Card = null;
+            Settings.Default["CardTimeout"] = 300;
+            Assert.Throws<PaymentActionFailedException>(() => Collect());
+
+            SCReader.Card = card;
+            Thread.Sleep(300);
+
+            Assert.Equal("", ZenreZaPaymentProcessor.card);
         }
 
         [Fact]

@@ -11,11 +11,12 @@ namespace RenvoLor.Tests
             var host = Front.Host;
             PluginContext.ShutdownReason = null;
 
-            new Resto.Front.Api.RenvoLor.RenvoLor();
+            var plugin = new Resto.Front.Api.RenvoLor.RenvoLor();
 
             Assert.Equal("Not inited", PluginContext.ShutdownReason);
             Assert.Empty(host.Buttons);
             Assert.Empty(host.ChequeSubscribers);
+            plugin.Dispose();
         }
     }
 }
