@@ -47,10 +47,10 @@ namespace Resto.Front.Api.RenvoLor
 						}
 					}
 				};
-				var sb2 = new StringBuilder();
-				var jsonSerializer2 = new JsonSerializer();
-				jsonSerializer2.Serialize(new JsonTextWriter(new StringWriter(sb2)), request);
-				var text2 = sb2.ToString();
+				var sb = new StringBuilder();
+				var jsonSerializer = new JsonSerializer();
+				jsonSerializer.Serialize(new JsonTextWriter(new StringWriter(sb)), request);
+				var requestText = sb.ToString();
 				// Only the login is logged here, so the password never reaches the log.
 				PluginContext.Log.Info("Request: Login " + login);
 				var webClientEx = new WebClientEx(ZenreZaApi._container)
@@ -59,18 +59,9 @@ namespace Resto.Front.Api.RenvoLor
 				};
 				// UploadString throws on HTTP error statuses, and the catch below turns that into
 				// a null.
-				var text = webClientEx.UploadString(Settings.Default.Path, "POST", text2);
-				PluginContext.Log.Info("Response: " + text);
-				Response response;
-				if (text == null)
-				{
-					response = null;
-				}
-				else
-				{
-					response = (Response)jsonSerializer2.Deserialize(new JsonTextReader(new StringReader(text)), typeof(Response));
-				}
-				return response;
+				var responseText = webClientEx.UploadString(Settings.Default.Path, "POST", requestText);
+				PluginContext.Log.Info("Response: " + responseText);
+				return responseText == null ? null : jsonSerializer.Deserialize<Response>(new JsonTextReader(new StringReader(responseText)));
 			}
 			catch (Exception ex)
 			{
@@ -101,17 +92,17 @@ namespace Resto.Front.Api.RenvoLor
 						}
 					}
 				};
-				var sb2 = new StringBuilder();
-				new JsonSerializer().Serialize(new JsonTextWriter(new StringWriter(sb2)), request);
-				var text2 = sb2.ToString();
-				PluginContext.Log.Info("Request: " + text2);
+				var sb = new StringBuilder();
+				new JsonSerializer().Serialize(new JsonTextWriter(new StringWriter(sb)), request);
+				var requestText = sb.ToString();
+				PluginContext.Log.Info("Request: " + requestText);
 				var webClientEx = new WebClientEx(ZenreZaApi._container)
 				{
 					Encoding = Encoding.UTF8
 				};
-				var text = webClientEx.UploadString(Settings.Default.Path, "POST", text2);
-				PluginContext.Log.Info("Response: " + text);
-				result = ((text != null) ? JsonConvert.DeserializeObject<Response>(text) : null);
+				var responseText = webClientEx.UploadString(Settings.Default.Path, "POST", requestText);
+				PluginContext.Log.Info("Response: " + responseText);
+				result = responseText != null ? JsonConvert.DeserializeObject<Response>(responseText) : null;
 			}
 			catch (Exception ex)
 			{
@@ -148,27 +139,18 @@ namespace Resto.Front.Api.RenvoLor
 					});
 				}
 				request.@params.Add("dishes", list);
-				var sb2 = new StringBuilder();
-				var jsonSerializer2 = new JsonSerializer();
-				jsonSerializer2.Serialize(new JsonTextWriter(new StringWriter(sb2)), request);
-				var text2 = sb2.ToString();
-				PluginContext.Log.Info("Request: " + text2);
+				var sb = new StringBuilder();
+				var jsonSerializer = new JsonSerializer();
+				jsonSerializer.Serialize(new JsonTextWriter(new StringWriter(sb)), request);
+				var requestText = sb.ToString();
+				PluginContext.Log.Info("Request: " + requestText);
 				var webClientEx = new WebClientEx(ZenreZaApi._container)
 				{
 					Encoding = Encoding.UTF8
 				};
-				var text = webClientEx.UploadString(Settings.Default.Path, "POST", text2);
-				PluginContext.Log.Info("Response: " + text);
-				Response response;
-				if (text == null)
-				{
-					response = null;
-				}
-				else
-				{
-					response = (Response)jsonSerializer2.Deserialize(new JsonTextReader(new StringReader(text)), typeof(Response));
-				}
-				result = response;
+				var responseText = webClientEx.UploadString(Settings.Default.Path, "POST", requestText);
+				PluginContext.Log.Info("Response: " + responseText);
+				result = responseText == null ? null : jsonSerializer.Deserialize<Response>(new JsonTextReader(new StringReader(responseText)));
 			}
 			catch (Exception ex)
 			{
@@ -205,27 +187,18 @@ namespace Resto.Front.Api.RenvoLor
 						}
 					}
 				};
-				var sb2 = new StringBuilder();
-				var jsonSerializer2 = new JsonSerializer();
-				jsonSerializer2.Serialize(new JsonTextWriter(new StringWriter(sb2)), request);
-				var text2 = sb2.ToString();
-				PluginContext.Log.Info("Request: " + text2);
+				var sb = new StringBuilder();
+				var jsonSerializer = new JsonSerializer();
+				jsonSerializer.Serialize(new JsonTextWriter(new StringWriter(sb)), request);
+				var requestText = sb.ToString();
+				PluginContext.Log.Info("Request: " + requestText);
 				var webClientEx = new WebClientEx(ZenreZaApi._container)
 				{
 					Encoding = Encoding.UTF8
 				};
-				var text = webClientEx.UploadString(Settings.Default.Path, "POST", text2);
-				PluginContext.Log.Info("Response: " + text);
-				Response response;
-				if (text == null)
-				{
-					response = null;
-				}
-				else
-				{
-					response = (Response)jsonSerializer2.Deserialize(new JsonTextReader(new StringReader(text)), typeof(Response));
-				}
-				result = response;
+				var responseText = webClientEx.UploadString(Settings.Default.Path, "POST", requestText);
+				PluginContext.Log.Info("Response: " + responseText);
+				result = responseText == null ? null : jsonSerializer.Deserialize<Response>(new JsonTextReader(new StringReader(responseText)));
 			}
 			catch (Exception ex)
 			{
@@ -251,21 +224,21 @@ namespace Resto.Front.Api.RenvoLor
 				// Fills in the current session token, but only where the saved text has an empty
 				// "token" value in exactly this compact form. A saved request whose token was
 				// already set is sent unchanged.
-				var text = request.Replace("\"token\":\"\"", string.Format("\"token\":\"{0}\"", token));
-				PluginContext.Log.Info("Request: " + text);
+				var requestText = request.Replace("\"token\":\"\"", string.Format("\"token\":\"{0}\"", token));
+				PluginContext.Log.Info("Request: " + requestText);
 				var webClientEx = new WebClientEx(ZenreZaApi._container)
 				{
 					Encoding = Encoding.UTF8
 				};
-				var text2 = webClientEx.UploadString(Settings.Default.Path, "POST", text);
-				if (text2 == null)
+				var responseText = webClientEx.UploadString(Settings.Default.Path, "POST", requestText);
+				if (responseText == null)
 				{
 					result = null;
 				}
 				else
 				{
-					PluginContext.Log.Info("Response: " + text2);
-					result = (Response)new JsonSerializer().Deserialize(new JsonTextReader(new StringReader(text2)), typeof(Response));
+					PluginContext.Log.Info("Response: " + responseText);
+					result = new JsonSerializer().Deserialize<Response>(new JsonTextReader(new StringReader(responseText)));
 				}
 			}
 			catch (Exception ex)
@@ -282,7 +255,7 @@ namespace Resto.Front.Api.RenvoLor
 		/// </summary>
 		public static Response SellSimply(string cardNumber, string id, List<DishSell> items, Dictionary<string, decimal> total, string orderNum, string token, out string request_text)
 		{
-			string text = "";
+			string requestText = "";
 			Response result;
 			try
 			{
@@ -312,35 +285,26 @@ namespace Resto.Front.Api.RenvoLor
 						}
 					}
 				};
-				var sb2 = new StringBuilder();
-				var jsonSerializer2 = new JsonSerializer();
-				jsonSerializer2.Serialize(new JsonTextWriter(new StringWriter(sb2)), request);
-				text = sb2.ToString();
-				PluginContext.Log.Info("Request: " + text);
-				request_text = text;
+				var sb = new StringBuilder();
+				var jsonSerializer = new JsonSerializer();
+				jsonSerializer.Serialize(new JsonTextWriter(new StringWriter(sb)), request);
+				requestText = sb.ToString();
+				PluginContext.Log.Info("Request: " + requestText);
+				request_text = requestText;
 				var webClientEx = new WebClientEx(ZenreZaApi._container)
 				{
 					Encoding = Encoding.UTF8
 				};
-				var text2 = webClientEx.UploadString(Settings.Default.Path, "POST", text);
-				PluginContext.Log.Info("Response: " + text2);
-				Response response;
-				if (text2 == null)
-				{
-					response = null;
-				}
-				else
-				{
-					response = (Response)jsonSerializer2.Deserialize(new JsonTextReader(new StringReader(text2)), typeof(Response));
-				}
-				result = response;
+				var responseText = webClientEx.UploadString(Settings.Default.Path, "POST", requestText);
+				PluginContext.Log.Info("Response: " + responseText);
+				result = responseText == null ? null : jsonSerializer.Deserialize<Response>(new JsonTextReader(new StringReader(responseText)));
 			}
 			catch (Exception ex)
 			{
 				PluginContext.Log.Error(ex.Message);
-				// If serialization itself failed, text is still empty here, so an empty string
+				// If serialization itself failed, requestText is still empty here, so an empty string
 				// comes back as the request text.
-				request_text = text;
+				request_text = requestText;
 				result = null;
 			}
 			return result;
@@ -376,27 +340,18 @@ namespace Resto.Front.Api.RenvoLor
 						}
 					}
 				};
-				var sb2 = new StringBuilder();
-				var jsonSerializer2 = new JsonSerializer();
-				jsonSerializer2.Serialize(new JsonTextWriter(new StringWriter(sb2)), request);
-				var text2 = sb2.ToString();
-				PluginContext.Log.Info("Request: " + text2);
+				var sb = new StringBuilder();
+				var jsonSerializer = new JsonSerializer();
+				jsonSerializer.Serialize(new JsonTextWriter(new StringWriter(sb)), request);
+				var requestText = sb.ToString();
+				PluginContext.Log.Info("Request: " + requestText);
 				var webClientEx = new WebClientEx(ZenreZaApi._container)
 				{
 					Encoding = Encoding.UTF8
 				};
-				var text = webClientEx.UploadString(Settings.Default.Path, "POST", text2);
-				PluginContext.Log.Info("Response: " + text);
-				Response response;
-				if (text == null)
-				{
-					response = null;
-				}
-				else
-				{
-					response = (Response)jsonSerializer2.Deserialize(new JsonTextReader(new StringReader(text)), typeof(Response));
-				}
-				result = response;
+				var responseText = webClientEx.UploadString(Settings.Default.Path, "POST", requestText);
+				PluginContext.Log.Info("Response: " + responseText);
+				result = responseText == null ? null : jsonSerializer.Deserialize<Response>(new JsonTextReader(new StringReader(responseText)));
 			}
 			catch (Exception ex)
 			{
