@@ -33,9 +33,9 @@ namespace Resto.Front.Api.RenvoLor
         {
             subscriptions = new Stack<IDisposable>();
 
-            var processor = new ZenreZaPaymentProcessorDeposit();
-            var processor1 = new ZenreZaPaymentProcessorDiscount();
-            var processor2 = new ZenreZaPaymentProcessorBonus();
+            var depositProcessor = new ZenreZaPaymentProcessorDeposit();
+            var discountProcessor = new ZenreZaPaymentProcessorDiscount();
+            var bonusProcessor = new ZenreZaPaymentProcessorBonus();
 
             PluginContext.Log.Info("RenvoLor Payment Type Initialization started.");
             try
@@ -43,14 +43,14 @@ namespace Resto.Front.Api.RenvoLor
                 // A shared static list of all three processors, replaced each time the plugin is
                 // built.
                 ZenreZaPaymentProcessor.processors = new List<IExternalPaymentProcessor>();
-                ZenreZaPaymentProcessor.processors.Add(processor);
-                ZenreZaPaymentProcessor.processors.Add(processor1);
-                ZenreZaPaymentProcessor.processors.Add(processor2);
+                ZenreZaPaymentProcessor.processors.Add(depositProcessor);
+                ZenreZaPaymentProcessor.processors.Add(discountProcessor);
+                ZenreZaPaymentProcessor.processors.Add(bonusProcessor);
                 // If one registration fails, the processors already pushed are still in the stack,
                 // but the constructor returns early and Dispose will still release them.
-                subscriptions.Push(PluginContext.Operations.RegisterPaymentSystem(processor));
-                subscriptions.Push(PluginContext.Operations.RegisterPaymentSystem(processor1));
-                subscriptions.Push(PluginContext.Operations.RegisterPaymentSystem(processor2));
+                subscriptions.Push(PluginContext.Operations.RegisterPaymentSystem(depositProcessor));
+                subscriptions.Push(PluginContext.Operations.RegisterPaymentSystem(discountProcessor));
+                subscriptions.Push(PluginContext.Operations.RegisterPaymentSystem(bonusProcessor));
 
             }
             catch (LicenseRestrictionException ex)
@@ -64,8 +64,8 @@ namespace Resto.Front.Api.RenvoLor
                 // The log always names the deposit processor, even when the discount or bonus
                 // registration is the one that failed.
                 PluginContext.Log.WarnFormat("Payment system '{0}': '{1}' wasn't registered. Reason: {2}",
-                    processor.PaymentSystemKey,
-                    processor.PaymentSystemName,
+                    depositProcessor.PaymentSystemKey,
+                    depositProcessor.PaymentSystemName,
                     ex.Message);
                 PluginContext.Shutdown("Not inited");
                 return;
@@ -75,7 +75,7 @@ namespace Resto.Front.Api.RenvoLor
             // exist in the front process.
             InitializeUiDispatcher();
 
-            if(Resto.Front.Api.RenvoLor.Properties.Settings.Default.ShowMeuButton == true)
+            if(Settings.Default.ShowMeuButton)
                 subscriptions.Push(PluginContext.Integration.AddButton("Zenreza - Обновить дерево блюд", (v, rp, pb) =>
                 {
                     RefreshDishTree(v);
@@ -99,7 +99,7 @@ namespace Resto.Front.Api.RenvoLor
 
             // The deposit processor is disposed with the plugin, on top of its registration
             // handle.
-            subscriptions.Push(processor);
+            subscriptions.Push(depositProcessor);
 
             subscriptions.Push(PluginContext.Integration.AddButton("Zenreza - баланс карты", (v, rp, pb) =>
             {
@@ -126,7 +126,7 @@ namespace Resto.Front.Api.RenvoLor
         {
             try
             {
-                var bonusItem = Resto.Front.Api.RenvoLor.Storage.StorageManager.Instance.TryGetBonusItemById(order);
+                var bonusItem = Storage.StorageManager.Instance.TryGetBonusItemById(order);
                 if (bonusItem != null)
                 {
                     // The item's Name field holds the JSON server response that was saved for this
@@ -156,7 +156,7 @@ namespace Resto.Front.Api.RenvoLor
                             new XAttribute("left", "Остаток по карте"),
                             new XAttribute("right", b),
                             new XAttribute("fit", "right")),
-                        new System.Xml.Linq.XElement("line"))
+                        new XElement("line"))
                     };
                 }
                 
@@ -202,11 +202,11 @@ namespace Resto.Front.Api.RenvoLor
                         {
                             PluginContext.Log.InfoFormat("{0} bytes read", result.Data.Length);
                             
-                            var cards = "";
-                            foreach (var row in result.Data)
-                                cards += row.ToString("X").ToUpper().PadLeft(2, '0');
-                            PluginContext.Log.InfoFormat("Card: {0}", cards);
-                            this.card = cards;
+                            var cardNumber = "";
+                            foreach (var b in result.Data)
+                                cardNumber += b.ToString("X").ToUpper().PadLeft(2, '0');
+                            PluginContext.Log.InfoFormat("Card: {0}", cardNumber);
+                            this.card = cardNumber;
                             sem.Release(1);
                         }
                     }
@@ -255,7 +255,7 @@ namespace Resto.Front.Api.RenvoLor
                 pb.ChangeMessage("Проверка баланса карты");
                 card = "";
                 var reader = new SCReader();
-                if (Resto.Front.Api.RenvoLor.Properties.Settings.Default.UseNativeCardReader == false)
+                if (!Settings.Default.UseNativeCardReader)
                 {
                     reader.EstablishContext();
 
@@ -272,7 +272,7 @@ namespace Resto.Front.Api.RenvoLor
                     PluginContext.Log.InfoFormat("Waiting for card");
                     // The wait ends on the timeout or on a successful read. On timeout the card
                     // stays empty, and the check below fails. Either way detection stops here.
-                    sem.WaitOne(Resto.Front.Api.RenvoLor.Properties.Settings.Default.CardTimeout);
+                    sem.WaitOne(Settings.Default.CardTimeout);
                     reader.CardInserted -= CardInsertedHandler;
                     reader.CardRemoved -= CardRemovedHandler;
                     reader.StopCardDetection();
@@ -292,69 +292,69 @@ namespace Resto.Front.Api.RenvoLor
 
                 PluginContext.Log.InfoFormat("Login");
 
-                var logi = ZenreZaApi.Login(
-                    Resto.Front.Api.RenvoLor.Properties.Settings.Default.Login,
-                    Resto.Front.Api.RenvoLor.Properties.Settings.Default.Password,
-                    Resto.Front.Api.RenvoLor.Properties.Settings.Default.Id);
-                PluginContext.Log.InfoFormat("Answer: {0}, description: {1}", logi?.success?.ToString() ?? "null", logi?.description ?? "null");
+                var login = ZenreZaApi.Login(
+                    Settings.Default.Login,
+                    Settings.Default.Password,
+                    Settings.Default.Id);
+                PluginContext.Log.InfoFormat("Answer: {0}, description: {1}", login?.success?.ToString() ?? "null", login?.description ?? "null");
 
                 // The server sends success as text; null-safe checks make a missing response count
                 // as failure.
-                if (logi?.success?.ToLower() == "true")
+                if (login?.success?.ToLower() == "true")
                 {
-                    var token = logi.token;
+                    var token = login.token;
                     PluginContext.Log.InfoFormat("Card: {0}", card);
                     PluginContext.Log.InfoFormat("CardAutorization");
-                    var card_aut = ZenreZaApi.CardAuthorization(card, Resto.Front.Api.RenvoLor.Properties.Settings.Default.Id, token);
-                    PluginContext.Log.InfoFormat("Answer: {0}, description: {1}", card_aut.success.ToString(), card_aut.description);
-                    if (card_aut.success.ToLower() == "true")
+                    var cardAuthorization = ZenreZaApi.CardAuthorization(card, Settings.Default.Id, token);
+                    PluginContext.Log.InfoFormat("Answer: {0}, description: {1}", cardAuthorization.success.ToString(), cardAuthorization.description);
+                    if (cardAuthorization.success.ToLower() == "true")
                     {
 
                         PluginContext.Log.Info("Печатаем инфу о балансе");
 
-                        PluginContext.Operations.AddNotificationMessage(string.Format("Остаток по карте: {0}р.", card_aut.result.cash), "ZenreZa", new TimeSpan(0, 0, Settings.Default.NotifyTime));
+                        PluginContext.Operations.AddNotificationMessage(string.Format("Остаток по карте: {0}р.", cardAuthorization.result.cash), "ZenreZa", new TimeSpan(0, 0, Settings.Default.NotifyTime));
 
                             var receiptSlip = new ReceiptSlip
                             {
-                                Doc = new System.Xml.Linq.XElement(
+                                Doc = new XElement(
                                     "doc",
-                                    new System.Xml.Linq.XElement("line",
-                                        new System.Xml.Linq.XAttribute(
+                                    new XElement("line",
+                                        new XAttribute(
                                             "symbols",
                                             "*"
                                         )
                                     ),
-                                    new System.Xml.Linq.XElement("center", "ZenreZa"),
-                                    new System.Xml.Linq.XElement("pair",
-                                        new System.Xml.Linq.XAttribute(
+                                    new XElement("center", "ZenreZa"),
+                                    new XElement("pair",
+                                        new XAttribute(
                                             "left",
                                             "Клиент"
                                         ),
-                                        new System.Xml.Linq.XAttribute(
+                                        new XAttribute(
                                             "right",
-                                            card_aut.result.customerName
+                                            cardAuthorization.result.customerName
                                         ),
-                                        new System.Xml.Linq.XAttribute(
+                                        new XAttribute(
                                             "fit",
                                             "right"
                                         )
                                     ),
-                                    new System.Xml.Linq.XElement("pair",
-                                        new System.Xml.Linq.XAttribute(
+                                    new XElement("pair",
+                                        new XAttribute(
                                             "left",
                                             "Остаток по карте"
                                         ),
-                                        new System.Xml.Linq.XAttribute(
+                                        new XAttribute(
                                             "right",
-                                            card_aut.result.cash
+                                            cardAuthorization.result.cash
                                         ),
-                                        new System.Xml.Linq.XAttribute(
+                                        new XAttribute(
                                             "fit",
                                             "right"
                                         )
                                     ),
-                                    new System.Xml.Linq.XElement("line",
-                                        new System.Xml.Linq.XAttribute(
+                                    new XElement("line",
+                                        new XAttribute(
                                             "symbols",
                                             "*"
                                         )
@@ -378,15 +378,15 @@ namespace Resto.Front.Api.RenvoLor
             // SellSimply succeeds, so failed ones are tried again on the next tick.
             foreach(var item in Storage.StorageManager.Instance.GetAllBonusItems().Where(a => !string.IsNullOrEmpty(a.Card)))
             {
-                var token = ZenreZaApi.Login(
-                    Resto.Front.Api.RenvoLor.Properties.Settings.Default.Login,
-                    Resto.Front.Api.RenvoLor.Properties.Settings.Default.Password,
-                    Resto.Front.Api.RenvoLor.Properties.Settings.Default.Id);
-                if (token?.success?.ToLower() == "true")
+                var login = ZenreZaApi.Login(
+                    Settings.Default.Login,
+                    Settings.Default.Password,
+                    Settings.Default.Id);
+                if (login?.success?.ToLower() == "true")
                 {
                     PluginContext.Log.Info("Offline process");
                     // Backslashes are removed from the stored card before it is sent.
-                    var res = ZenreZaApi.SellSimply(item.Card.Replace("\\", ""), token.token);
+                    var res = ZenreZaApi.SellSimply(item.Card.Replace("\\", ""), login.token);
                     if (res?.success?.ToLower() == "true")
                     {
                         Storage.StorageManager.Instance.SetProcessed(item.OrderId, 1);
@@ -398,7 +398,7 @@ namespace Resto.Front.Api.RenvoLor
         }
         private void RefreshDishTree(IViewManager v)
         {
-            Dictionary<item, List<item>> d = new Dictionary<item, List<item>>();
+            Dictionary<item, List<item>> dishTree = new Dictionary<item, List<item>>();
             try
             {
                 var cats = PluginContext.Operations.GetAllProducts().Where(a => a.IsActive).Where(a => a.Category != null).Select(a => new item() { name = a.Category.Name, guid = a.Category.Id.ToString() }).ToList();
@@ -406,18 +406,18 @@ namespace Resto.Front.Api.RenvoLor
                 {
                     // Categories are grouped by name, not by id, so two categories with the same
                     // name merge under the first one seen.
-                    if (d.Where(a => a.Key.name == cat.name).ToArray().Count() == 0)
+                    if (dishTree.Where(a => a.Key.name == cat.name).Count() == 0)
                     {
                         List<item> items = PluginContext.Operations.GetAllProducts().Where(a => a.Category != null).Where(a => a.IsActive).Where(a => a.Category?.Name == cat.name).Select(a => new item() { name = a.Name, guid = a.Id.ToString() }).ToList();
-                        d.Add(cat, items);
+                        dishTree.Add(cat, items);
                     }
                 }
 
                 var login = ZenreZaApi.Login(
-                    Resto.Front.Api.RenvoLor.Properties.Settings.Default.Login,
-                    Resto.Front.Api.RenvoLor.Properties.Settings.Default.Password,
-                    Resto.Front.Api.RenvoLor.Properties.Settings.Default.Id);
-                var res = ZenreZaApi.UploadDishTree(Resto.Front.Api.RenvoLor.Properties.Settings.Default.Id, login.token, d);
+                    Settings.Default.Login,
+                    Settings.Default.Password,
+                    Settings.Default.Id);
+                var res = ZenreZaApi.UploadDishTree(Settings.Default.Id, login.token, dishTree);
                 // If login failed, login or res may be null and this throws; the catch logs it and
                 // tells the cashier.
                 if (res.success.ToLower() != "true")
