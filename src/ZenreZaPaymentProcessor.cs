@@ -40,7 +40,7 @@ namespace Resto.Front.Api.RenvoLor
             {
                 if (bonus == null)
                 {
-                    bonus = PluginContext.Operations.GetActivePaymentTypes(processors.FirstOrDefault(a => a.PaymentSystemKey == "ZenreZaBonus")).FirstOrDefault();
+                    bonus = PluginContext.Operations.GetActivePaymentTypes(processors.FirstOrDefault(a => a.PaymentSystemKey == ProcessorNames.BonusProcessor)).FirstOrDefault();
                 }
                 return bonus;
             }
@@ -52,7 +52,7 @@ namespace Resto.Front.Api.RenvoLor
             {
                 if (discount == null)
                 {
-                    discount = PluginContext.Operations.GetActivePaymentTypes(processors.FirstOrDefault(a => a.PaymentSystemKey == "ZenreZaDiscount")).FirstOrDefault();
+                    discount = PluginContext.Operations.GetActivePaymentTypes(processors.FirstOrDefault(a => a.PaymentSystemKey == ProcessorNames.DiscountProcessor)).FirstOrDefault();
                 }
                 return discount;
             }
@@ -64,7 +64,7 @@ namespace Resto.Front.Api.RenvoLor
             {
                 if (deposit == null)
                 {
-                    deposit = PluginContext.Operations.GetActivePaymentTypes(processors.FirstOrDefault(a => a.PaymentSystemKey == "ZenreZaDeposit")).FirstOrDefault();
+                    deposit = PluginContext.Operations.GetActivePaymentTypes(processors.FirstOrDefault(a => a.PaymentSystemKey == ProcessorNames.DepositProcessor)).FirstOrDefault();
                 }
                 return deposit;
             }
@@ -73,19 +73,18 @@ namespace Resto.Front.Api.RenvoLor
         {
             var order = PluginContext.Operations.GetOrderById(orderId);
             var session = operations.CreateEditSession();
-            var orderStub = order;
             var item = order.Payments.FirstOrDefault(a => a.Type.Id == type.Id);
             if (item != null)
             {
                 if (sum == 0 && delete)
                 {
                     PluginContext.Log.InfoFormat("Delete type {0}", item.Type.Name);
-                    session.DeletePaymentItem(item, orderStub);
+                    session.DeletePaymentItem(item, order);
                 }
                 else
                 {
                     PluginContext.Log.InfoFormat("Change type {0}", item.Type.Name);
-                    session.ChangePaymentItemSum(sum, min, max, item, orderStub);
+                    session.ChangePaymentItemSum(sum, min, max, item, order);
                 }
                 operations.SubmitChanges(operations.AuthenticateByPin("PIN_PLACEHOLDER"), session);
             }
@@ -94,8 +93,8 @@ namespace Resto.Front.Api.RenvoLor
                 if (sum != 0 || !delete)
                 {
                     PluginContext.Log.InfoFormat("add type {0}", type.Name);
-                    var stub = session.AddPaymentItem(sum, null, type, orderStub);
-                    session.ChangePaymentItemSum(sum, min, max, stub, orderStub);
+                    var stub = session.AddPaymentItem(sum, null, type, order);
+                    session.ChangePaymentItemSum(sum, min, max, stub, order);
                     operations.SubmitChanges(operations.AuthenticateByPin("PIN_PLACEHOLDER"), session);
                 }
             }
@@ -147,9 +146,9 @@ namespace Resto.Front.Api.RenvoLor
                 }
                 else
                 {
-                    var a = viewManager.ShowInputPopup("Приложите карту", Resto.Front.Api.V5.Data.View.InputTypes.Card);
-                    var card1 = a as Resto.Front.Api.V5.Data.View.ICardInputResult;
-                    card = card1?.FullCardTrack ?? "";
+                    var input = viewManager.ShowInputPopup("Приложите карту", Resto.Front.Api.V5.Data.View.InputTypes.Card);
+                    var cardInput = input as Resto.Front.Api.V5.Data.View.ICardInputResult;
+                    card = cardInput?.FullCardTrack ?? "";
                 }
                 if (card == "")
                 {
@@ -162,15 +161,15 @@ namespace Resto.Front.Api.RenvoLor
                 if (loginResponse?.success.ToLower() == "true")
                 {
                     token = loginResponse.token;
-                    var c = card;
-                    PluginContext.Log.InfoFormat("Card: {0}", c);
+                    var cardNumber = card;
+                    PluginContext.Log.InfoFormat("Card: {0}", cardNumber);
                     PluginContext.Log.InfoFormat("CardAutorization");
-                    var response = ZenreZaApi.CardAuthorization(c, Properties.Settings.Default.Id, token);
+                    var response = ZenreZaApi.CardAuthorization(cardNumber, Properties.Settings.Default.Id, token);
                     PluginContext.Log.InfoFormat("Answer: {0}, description: {1}", response.success.ToString(), response.description);
                     if (response.success.ToLower() == "true")
                     {
                         var orderTiket = new TiketOrder{
-                            card = c,
+                            card = cardNumber,
                             token = token,
                             cash = decimal.Parse(response.result.cash.Replace(".", CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator).Replace(",", CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator)).ToString("#.##"),
                             points = response.result.points,
@@ -180,9 +179,8 @@ namespace Resto.Front.Api.RenvoLor
                         {
                             orderTiket.cash = "0";
                         }
-                        PluginContext.Log.InfoFormat("Card:{0}, Cash:{1}, Discount:{2}", c, orderTiket.cash, response.result.discount);
-                        decimal discount;
-                        discount = decimal.Parse(orderTiket.disc);
+                        PluginContext.Log.InfoFormat("Card:{0}, Cash:{1}, Discount:{2}", cardNumber, orderTiket.cash, response.result.discount);
+                        decimal discount = decimal.Parse(orderTiket.disc);
                         List<DishCategory> categories = order.Items.Where(a => a is IOrderProductItem).Select(a => a as IOrderProductItem).Where(a => !a.Deleted).Where(a => a.Product.Category != null).Select(a => new DishCategory{ category=a.Product.Category.Name,guid= a.Product.Category.Id.ToString() }).Distinct().ToList();
                         PluginContext.Log.InfoFormat("GetSimplyRules");
                         var ruleResponse= ZenreZaApi.GetSellSimplyRules(orderTiket.card, Properties.Settings.Default.Id, categories, orderTiket.token);
@@ -268,8 +266,8 @@ namespace Resto.Front.Api.RenvoLor
                 }
                 else if (loginResponse == null)
                 {
-                    var card1 = card;
-                    PluginContext.Log.InfoFormat("Offline mode. Card: {0}", card1);
+                    var cardNumber = card;
+                    PluginContext.Log.InfoFormat("Offline mode. Card: {0}", cardNumber);
                     CardData cardData = null;
                     try
                     {
@@ -300,7 +298,7 @@ namespace Resto.Front.Api.RenvoLor
                     orderTiket.Discount = discount.ToString();
                     orderTiket.OrderNum = order.Number.ToString();
                     orderTiket.token = "";
-                    orderTiket.card = card1;
+                    orderTiket.card = cardNumber;
                     orderTiket.cash = cardData.Balance.ToString();
                     orderTiket.disc = cardData.CurrentDiscount.ToString();
                     orderTiket.points = cardData.PointsBalance.ToString();
@@ -331,11 +329,10 @@ namespace Resto.Front.Api.RenvoLor
             {
                 token.ThrowIfCancellationRequested();
                 byte b = 20;
-                byte c = 48;
                 try
                 {
                     var card = SCard;
-                    card.Read(b, c);
+                    card.Read(b, DataLength);
                 }
                 catch (SCException)
                 {
@@ -579,15 +576,14 @@ namespace Resto.Front.Api.RenvoLor
                 if (response?.success == "true")
                 {
                     PluginContext.Log.InfoFormat("Payment succesful");
-                    string ClientCard = string.Empty;
                     var resp = ZenreZaApi.CardAuthorization(card, Properties.Settings.Default.Id, token);
                     PluginContext.Log.InfoFormat("Answer: {0}, description: {1}", resp.success.ToString(), resp.description);
-                    ClientCard = JsonConvert.SerializeObject(resp);
+                    var clientCard = JsonConvert.SerializeObject(resp);
                     if (StorageManager.Instance.TryGetBonusItemById(orderId.Value) != null)
                     {
                         StorageManager.Instance.RemoveBonusItem(orderId.Value);
                     }
-                    StorageManager.Instance.AddBonusItem(orderId.Value, string.Empty, ClientCard, string.Empty);
+                    StorageManager.Instance.AddBonusItem(orderId.Value, string.Empty, clientCard, string.Empty);
                     StorageManager.Instance.SetProcessed(orderId.Value,sum);
                 }
                 else if (response == null)
@@ -607,7 +603,7 @@ namespace Resto.Front.Api.RenvoLor
                         var m = r.Match(response.description);
                         if (m.Success)
                         {
-                            var d = string.Format(@"Товар {0} с GUID {1} не найден. Оплата невозможна.", m.Groups[1].Value.ToString(), m.Groups[2].Value.ToString());
+                            var d = string.Format(@"Товар {0} с GUID {1} не найден. Оплата невозможна.", m.Groups[1].Value, m.Groups[2].Value);
                             PluginContext.Log.InfoFormat("Description: {0}", d);
                             throw new PaymentActionFailedException(d);
                         }

@@ -2,7 +2,7 @@ namespace Resto.Front.Api.RenvoLor
 {
     public sealed class ZenreZaPaymentProcessorBonus : ZenreZaPaymentProcessor
     {
-        private const string paymentSystemKey = "ZenreZaBonus";
+        private const string paymentSystemKey = ProcessorNames.BonusProcessor;
         private const string paymentSystemName = "ZenreZaBonus";
         public override string PaymentSystemKey { get { return paymentSystemKey; } }
         public override string PaymentSystemName { get { return paymentSystemName; } }

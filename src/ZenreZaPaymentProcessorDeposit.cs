@@ -9,7 +9,7 @@ namespace Resto.Front.Api.RenvoLor
         /// <summary>
         /// The key identifies this payment type, so changing it makes it a different payment type.
         /// </summary>
-        private const string paymentSystemKey = "ZenreZaDeposit";
+        private const string paymentSystemKey = ProcessorNames.DepositProcessor;
         private const string paymentSystemName = "ZenreZaDeposit";
 
         public override string PaymentSystemKey

@@ -2,7 +2,7 @@ namespace Resto.Front.Api.RenvoLor
 {
     public sealed class ZenreZaPaymentProcessorDiscount : ZenreZaPaymentProcessor
     {
-        private const string paymentSystemKey = "ZenreZaDiscount";
+        private const string paymentSystemKey = ProcessorNames.DiscountProcessor;
         private const string paymentSystemName = "ZenreZaDiscount";
         public override string PaymentSystemKey { get { return paymentSystemKey; } }
         public override string PaymentSystemName { get { return paymentSystemName; } }
